@@ -10,8 +10,8 @@ namespace SmartHub;
 
 internal sealed class SmartHubWindow : Form
 {
-    private static readonly Uri SmartHubUri = new("https://app.smarthub.example/");
-    private static readonly Uri UpdateManifestUri = new("https://updates.smarthub.example/desktop-updates.json");
+    private static readonly Uri SmartHubUri = new(Environment.GetEnvironmentVariable("SMARTHUB_APP_URI") ?? "https://app.smarthub.example/");
+    private static readonly Uri UpdateManifestUri = new(Environment.GetEnvironmentVariable("SMARTHUB_UPDATE_MANIFEST_URI") ?? "https://updates.smarthub.example/desktop-updates.json");
     private static readonly HttpClient Http = new()
     {
         Timeout = TimeSpan.FromMinutes(5),
@@ -65,8 +65,9 @@ internal sealed class SmartHubWindow : Form
         BackColor = Color.FromArgb(33, 29, 41);
         Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
 
-        Controls.Add(webView);
+        // The control added first is on top, so the startup label covers the browser until it has a page.
         Controls.Add(status);
+        Controls.Add(webView);
         updateBar.BackColor = Color.FromArgb(41, 35, 51);
         updateBar.ForeColor = Color.White;
         updateBar.Items.Add(updateButton);
@@ -148,13 +149,13 @@ internal sealed class SmartHubWindow : Form
         {
             // The download streams are closed by the end of this block, so the file is complete
             // and unlocked before it is reopened for hashing.
-            await using (FileStream output = File.Create(installerPath))
-            await using (Stream input = await Http.GetStreamAsync(release.Url))
+            using (FileStream output = File.Create(installerPath))
+            using (Stream input = await Http.GetStreamAsync(release.Url))
             {
                 await input.CopyToAsync(output);
             }
 
-            await using FileStream installer = File.OpenRead(installerPath);
+            using FileStream installer = File.OpenRead(installerPath);
             string hash = Convert.ToHexString(await SHA256.HashDataAsync(installer));
             // The hex hash is compared ignoring case, so the manifest may list it in upper or
             // lower case.
@@ -206,7 +207,8 @@ internal sealed class SmartHubWindow : Form
             webView.CoreWebView2.ProcessFailed += (_, _) => BeginInvoke(webView.Reload);
             webView.NavigationCompleted += (_, eventArgs) =>
             {
-                // The overlay label shows only while the last navigation failed.
+                // The overlay label is raised over the browser and shows only while the last navigation failed.
+                status.BringToFront();
                 status.Visible = !eventArgs.IsSuccess;
                 status.Text = eventArgs.IsSuccess
                     ? string.Empty
