@@ -11,7 +11,7 @@ namespace SmartHub.Tests;
 public sealed class SmartHubWindowTests
 {
     private const string Home = "<p>Welcome home</p><a href=\"help\" target=\"_blank\">Help</a>";
-    private static readonly Dictionary<string, (int, byte[])> Routes = new();
+    private static readonly ConcurrentDictionary<string, (int, byte[])> Routes = new();
     private static readonly string Address = Listen("http://127.0.0.1:8609/");
     private static readonly string Running = typeof(SmartHubWindow).Assembly.GetName().Version.ToString();
     // Mono's WinForms posts every await's continuation to its first UI thread, so all windows run on that one.
