@@ -130,7 +130,8 @@ public sealed class SmartHubWindowTests
             Assert.False(File.Exists(log));
             Routes["/setup.exe"] = (200, installer);
             window.Invoke(() => Bar[0].PerformClick());
-            for (int wait = 0; wait < 200 && !(File.Exists(log) && window.IsDisposed); wait++) Thread.Sleep(50);
+            // The installer makes its log before it writes to it.
+            for (int wait = 0; wait < 200 && !(window.IsDisposed && File.Exists(log) && new FileInfo(log).Length > 0); wait++) Thread.Sleep(50);
             Assert.True(window.IsDisposed);
         });
         Assert.Equal("/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /CLOSEAPPLICATIONS /RESTARTAPPLICATIONS", File.ReadAllText(log));
