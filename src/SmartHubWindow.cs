@@ -22,6 +22,7 @@ internal sealed class SmartHubWindow : Form
     private readonly ToolStripLabel updateStatus;
     private readonly ToolStripButton updateButton;
     private readonly Label status;
+    private EventHandler? installHandler;
 
     public SmartHubWindow()
     {
@@ -115,9 +116,10 @@ internal sealed class SmartHubWindow : Form
             updateButton.Text = "Update and restart";
             updateButton.Enabled = true;
             // The check handler is swapped for the install handler, so later clicks download this
-            // release instead of checking again.
+            // release instead of checking again; a second find replaces the install handler.
             updateButton.Click -= CheckButtonForUpdates;
-            updateButton.Click += async (_, _) => await DownloadAndInstallAsync(release);
+            updateButton.Click -= installHandler;
+            updateButton.Click += installHandler = async (_, _) => await DownloadAndInstallAsync(release);
         }
         catch (Exception error)
         {
