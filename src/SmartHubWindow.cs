@@ -37,17 +37,15 @@ internal sealed class SmartHubWindow : Form
             GripStyle = ToolStripGripStyle.Hidden,
         };
 
-        ToolStripLabel offlineStatus = new ToolStripLabel("Smart Hub is up to date")
+        updateStatus = new ToolStripLabel("Smart Hub is up to date")
         {
             Alignment = ToolStripItemAlignment.Right,
         };
-        updateStatus = offlineStatus;
 
-        ToolStripButton checkButton = new ToolStripButton("Check for updates")
+        updateButton = new ToolStripButton("Check for updates")
         {
             Alignment = ToolStripItemAlignment.Right,
         };
-        updateButton = checkButton;
 
         status = new Label
         {
