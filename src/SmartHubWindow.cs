@@ -73,7 +73,7 @@ internal sealed class SmartHubWindow : Form
         updateBar.Items.Add(updateStatus);
         Controls.Add(updateBar);
         updateBar.BringToFront();
-        updateButton.Click += CheckButtonForUpdates;
+        updateButton.Click += CheckForUpdatesClick;
 
         // The browser is set up before the update check, so a slow or failing manifest request
         // never delays showing the app.
@@ -115,7 +115,7 @@ internal sealed class SmartHubWindow : Form
             updateButton.Enabled = true;
             // The check handler is swapped for the install handler, so later clicks download this
             // release instead of checking again; a second find replaces the install handler.
-            updateButton.Click -= CheckButtonForUpdates;
+            updateButton.Click -= CheckForUpdatesClick;
             updateButton.Click -= installHandler;
             updateButton.Click += installHandler = async (_, _) => await DownloadAndInstallAsync(release);
         }
@@ -132,7 +132,7 @@ internal sealed class SmartHubWindow : Form
         }
     }
 
-    private async void CheckButtonForUpdates(object? sender, EventArgs eventArgs)
+    private async void CheckForUpdatesClick(object? sender, EventArgs eventArgs)
     {
         await CheckForUpdatesAsync(showCurrentStatus: true);
     }
